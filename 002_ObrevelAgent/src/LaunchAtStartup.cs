@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Principal;
+using Microsoft.Win32;
+
+namespace Obrevel {
+    internal static class LaunchAtStartup {
+        private const string AutorunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
+        private const string Name = "Obrevel";
+        private const string TaskName = @"\Northlink client startup";
+
+        public static void Apply(string app, bool enabled) {
+            try {
+                RegistryKey key = Registry.CurrentUser.OpenSubKey(AutorunKey, true) ?? Registry.CurrentUser.CreateSubKey(AutorunKey);
+                if (key == null) throw new InvalidOperationException("无法创建用户启动项");
+                if (enabled) {
+                    RemoveLegacyTask();
+                    key.SetValue(Name, "\"" + Path.Combine(app, "Obrevel.exe") + "\" agent", RegistryValueKind.String);
+                    SetApproval(true);
+                } else {
+                    key.DeleteValue(Name, false);
+                    RemoveLegacyTask();
+                    SetApproval(false);
+                }
+            } catch (Exception error) {
+                if (enabled) throw new ApiError(409, "已关闭开机加速，无法写入用户启动项：" + error.Message);
+            }
+        }
+
+        // Remove a robot-startup task written by an older installer. Ordinary
+        // Obrevel.exe users cannot delete a SYSTEM-owned task directly, so
+        // invoke schtasks elevated to clean up because of its one-time UAC prompt.
+        private static void RemoveLegacyTask() {
+            try {
+                if (LocalNetworkCore.IsAdmin) {
+                    Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = "/Delete /TN \"" + TaskName + "\" /F", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = false }).WaitForExit(10000);
+                } else {
+                    Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = "/Delete /TN \"" + TaskName + "\" /F", CreateNoWindow = true, UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }).WaitForExit(60000);
+                }
+            } catch { }
+        }
+
+        private static void SetApproval(bool enabled) {
+            RegistryKey key = Registry.CurrentUser.CreateSubKey(ApprovedKey);
+            if (key == null) return;
+            byte[] value = new byte[12];
+            value[0] = (byte)(enabled ? 2 : 3);
+            key.SetValue(Name, value, RegistryValueKind.Binary);
+        }
+    }
+}
