@@ -39,7 +39,7 @@ namespace Obrevel
             };
         }
 
-        private async Task<T> Request<T>(string path, HttpMethod method, object data, string bearer, CancellationToken cancellation = default(CancellationToken))
+        private async Task<T> Request<T>(string path, HttpMethod method, object data, string bearer = null, CancellationToken cancellation = default(CancellationToken))
         {
             using (var message = new HttpRequestMessage(method, "api/client/" + path))
             {
