@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Obrevel;
 using Xunit;
 
@@ -60,5 +63,23 @@ public class AgentPipeTests
         var stream = new MemoryStream(BitConverter.GetBytes(65537));
         Assert.Throws<IOException>(() => AgentPipe.ReadFrame(stream));
         Assert.Throws<IOException>(() => AgentPipe.WriteFrame(new MemoryStream(), new string('a', 65537)));
+    }
+}
+
+public class AgentHostTests
+{
+    [Fact]
+    public async Task DisconnectStillDisconnectsWhenTheConnectHasJustEnded()
+    {
+        using (var host = new AgentHost("http://127.0.0.1:9"))
+        {
+            // What a connect that ends as the command arrives leaves behind: its source disposed.
+            var ended = new CancellationTokenSource();
+            ended.Dispose();
+            typeof(AgentHost).GetField("connectCancel", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host, ended);
+            var handle = typeof(AgentHost).GetMethod("Handle", BindingFlags.NonPublic | BindingFlags.Instance);
+            var state = (AgentState)await (Task<object>)handle.Invoke(host, new object[] { "disconnect", null });
+            Assert.Equal("已断开连接。", state.Message);
+        }
     }
 }

@@ -112,7 +112,8 @@ namespace Obrevel {
             }
 
             if (command == "cancel" || command == "disconnect" || command == "logout" || command == "shutdown") {
-                if (connectCancel != null) connectCancel.Cancel();
+                CancellationTokenSource pending = connectCancel; // a connect ending now disposes it
+                try { if (pending != null) pending.Cancel(); } catch (ObjectDisposedException) { }
                 if (speedCancel != null) speedCancel.Cancel();
             }
             if (command == "speed-start") {
@@ -239,7 +240,8 @@ namespace Obrevel {
         }
 
         private async Task Revoke(int current, string reason) {
-            if (connectCancel != null) connectCancel.Cancel();
+            CancellationTokenSource pending = connectCancel;
+            try { if (pending != null) pending.Cancel(); } catch (ObjectDisposedException) { }
             await changes.WaitAsync();
             try { if (current == generation) await SignOut(reason, false); }
             finally { changes.Release(); }

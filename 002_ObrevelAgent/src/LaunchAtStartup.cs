@@ -13,16 +13,17 @@ namespace Obrevel {
 
         public static void Apply(string app, bool enabled) {
             try {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(AutorunKey, true) ?? Registry.CurrentUser.CreateSubKey(AutorunKey);
-                if (key == null) throw new InvalidOperationException("无法创建用户启动项");
-                if (enabled) {
-                    RemoveLegacyTask();
-                    key.SetValue(Name, "\"" + Path.Combine(app, "Obrevel.exe") + "\" agent", RegistryValueKind.String);
-                    SetApproval(true);
-                } else {
-                    key.DeleteValue(Name, false);
-                    RemoveLegacyTask();
-                    SetApproval(false);
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AutorunKey, true) ?? Registry.CurrentUser.CreateSubKey(AutorunKey)) {
+                    if (key == null) throw new InvalidOperationException("无法创建用户启动项");
+                    if (enabled) {
+                        RemoveLegacyTask();
+                        key.SetValue(Name, "\"" + Path.Combine(app, "Obrevel.exe") + "\" agent", RegistryValueKind.String);
+                        SetApproval(true);
+                    } else {
+                        key.DeleteValue(Name, false);
+                        RemoveLegacyTask();
+                        SetApproval(false);
+                    }
                 }
             } catch (Exception error) {
                 if (enabled) throw new ApiError(409, "已关闭开机加速，无法写入用户启动项：" + error.Message);
@@ -35,19 +36,20 @@ namespace Obrevel {
         private static void RemoveLegacyTask() {
             try {
                 if (LocalNetworkCore.IsAdmin) {
-                    Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = "/Delete /TN \"" + TaskName + "\" /F", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = false }).WaitForExit(10000);
+                    using (Process task = Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = "/Delete /TN \"" + TaskName + "\" /F", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = false })) task.WaitForExit(10000);
                 } else {
-                    Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = "/Delete /TN \"" + TaskName + "\" /F", CreateNoWindow = true, UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }).WaitForExit(60000);
+                    using (Process task = Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = "/Delete /TN \"" + TaskName + "\" /F", CreateNoWindow = true, UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden })) task.WaitForExit(60000);
                 }
             } catch { }
         }
 
         private static void SetApproval(bool enabled) {
-            RegistryKey key = Registry.CurrentUser.CreateSubKey(ApprovedKey);
-            if (key == null) return;
-            byte[] value = new byte[12];
-            value[0] = (byte)(enabled ? 2 : 3);
-            key.SetValue(Name, value, RegistryValueKind.Binary);
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(ApprovedKey)) {
+                if (key == null) return;
+                byte[] value = new byte[12];
+                value[0] = (byte)(enabled ? 2 : 3);
+                key.SetValue(Name, value, RegistryValueKind.Binary);
+            }
         }
     }
 }

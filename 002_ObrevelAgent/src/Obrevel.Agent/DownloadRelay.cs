@@ -66,7 +66,9 @@ namespace Obrevel {
     private async Task ReceiveUdp() {
       try {
         while(!stop.IsCancellationRequested) {
-          var received=await udp.ReceiveAsync();
+          UdpReceiveResult received;
+          // Windows reports a local client that has gone away on the next receive of this shared socket.
+          try {received=await udp.ReceiveAsync();} catch(SocketException e) when(e.SocketErrorCode==SocketError.ConnectionReset) {continue;}
           if(!IPAddress.IsLoopback(received.RemoteEndPoint.Address)) continue;
           string key=received.RemoteEndPoint.ToString();
           UdpFlow flow;

@@ -35,7 +35,7 @@ namespace Obrevel {
         if(File.Exists(HotUpdates.Pending))File.Delete(HotUpdates.Pending);
         File.WriteAllText(Path.Combine(request.Folder,"result.txt"),"更新成功；UI 更新保留连接进程。");return 0;
       }catch(Exception ex){
-        if(child!=null)try{if(!child.HasExited)child.Kill();}catch{}
+        if(child!=null)try{if(!child.HasExited){child.Kill();child.WaitForExit(5000);}}catch{}
         bool restored=true;
         if(request!=null && applied.Count>0){
           if(request.Kind=="core"){try{var s=AgentPipe.Call<AgentState>("status",null,500);if(!s.Connected && !s.Busy && AgentPipe.Call<bool>("idle-shutdown",null,4000))using(var p=System.Diagnostics.Process.GetProcessById(s.Pid))p.WaitForExit(5000);}catch{}}
