@@ -4,12 +4,12 @@ using System.IO;
 namespace Obrevel {
 // Writes the sing-box (1.13) configuration for one connection.
 public static class ConfigBuilder {
-    public static string BuildWithCompatibility(ServerProfile server,string mode,string basePath,int mixedPort,int apiPort,string secret,int[] split) {
+    public static string BuildWithCompatibility(ServerProfile server,string mode,string basePath,int mixedPort,int apiPort,string secret,int[] compatibilityPorts) {
         var inbounds=new List<object> {
             Json.Obj("type","tun","tag","tun-in","interface_name","Obrevel","address",new[]{"172.19.0.1/30"},"auto_route",true,"strict_route",true),
             Json.Obj("type","mixed","tag","mixed-in","listen","127.0.0.1","listen_port",mixedPort,"users",new[]{Json.Obj("username","obrevel","password",secret)})
         };
-        foreach(int port in split) inbounds.Add(Json.Obj("type","mixed","tag","compat-"+port,"listen","127.0.0.1","listen_port",port));
+        foreach(int port in compatibilityPorts) inbounds.Add(Json.Obj("type","mixed","tag","compat-"+port,"listen","127.0.0.1","listen_port",port));
         var outbounds=new List<object> {Outbound(server,"primary")};
         var choices=new List<string> {"primary"};
         if(server.Fallback!=null) {outbounds.Add(Outbound(server.Fallback,"fallback"));choices.Add("fallback");}

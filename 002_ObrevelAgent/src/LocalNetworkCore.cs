@@ -65,8 +65,8 @@ public sealed class LocalNetworkCore:IDisposable {
                 await fallbackRelay.Start(server.Fallback.Host,server.Fallback.Port);
                 runtimeServer.Fallback=server.Fallback.Loopback(fallbackRelay.Port);
             }
-            int[] split=ProxyCompatibility.VacantPorts(mixedPort,apiPort);
-            File.WriteAllText(configFile,ConfigBuilder.BuildWithCompatibility(runtimeServer,mode,basePath,mixedPort,apiPort,secret,split),new UTF8Encoding(false));
+            int[] compatibilityPorts=ProxyCompatibility.VacantPorts(mixedPort,apiPort);
+            File.WriteAllText(configFile,ConfigBuilder.BuildWithCompatibility(runtimeServer,mode,basePath,mixedPort,apiPort,secret,compatibilityPorts),new UTF8Encoding(false));
             int checked_=await Task.Run(()=>CheckConfig(CorePath,configFile));
             if(checked_!=0) throw new Exception("线路校验未通过，请联系管理员检查服务配置。");
             token.ThrowIfCancellationRequested();
@@ -93,7 +93,7 @@ public sealed class LocalNetworkCore:IDisposable {
             ActiveTransport=establish.UsedFallback?server.Fallback.Transport:server.Transport;
             NetworkChecks.FlushDns();
             await NetworkChecks.VerifyDevicePath(basePath,storage.Runtime,establish.ExitIp,token);
-            foreach(int extra in split) {
+            foreach(int extra in compatibilityPorts) {
                 int p=extra;
                 using(var h=new HttpClientHandler()) {
                     h.UseProxy=true;h.Proxy=new WebProxy("http://127.0.0.1:"+p);
