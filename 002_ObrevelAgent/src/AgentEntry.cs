@@ -103,9 +103,8 @@ namespace Obrevel
         }
         public async Task Connect(ServerProfile ignored, string mode, System.Threading.CancellationToken token)
         {
-            System.Func<AgentState> worker = delegate { return AgentPipe.Call<AgentState>("connect", mode, 55000); };
-            var registration = token.Register(delegate { Task.Run(delegate { try { AgentPipe.Call<object>("cancel", null, 45000); } catch { } }); });
-            using (registration) Snapshot = await Task.Run(worker);
+            using (token.Register(delegate { Task.Run(delegate { try { AgentPipe.Call<object>("cancel", null, 45000); } catch { } }); }))
+                Snapshot = await Task.Run(() => AgentPipe.Call<AgentState>("connect", mode, 55000));
         }
         public void Disconnect() { Snapshot = AgentPipe.Call<AgentState>("disconnect", null, 45000); }
         public void Logout() { Snapshot = AgentPipe.Call<AgentState>("logout", null, 35000); }

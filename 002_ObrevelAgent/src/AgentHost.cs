@@ -71,10 +71,9 @@ namespace Obrevel {
             try {
                 Dictionary<string, object> request = Json.Serializer.Deserialize<Dictionary<string, object>>(AgentPipe.ReadFrame(pipe));
                 object result = await Handle(Convert.ToString(request["Command"]), request["Data"]);
-                object response = Json.Obj("Result", result);
-                AgentPipe.WriteFrame(pipe, response);
+                AgentPipe.WriteFrame(pipe, Json.Obj("Result", result));
             } catch (Exception exception) {
-                try { AgentPipe.WriteFrame(pipe, Json.Obj("Error", exception is ApiError ? exception.Message : exception.Message)); } catch { }
+                try { AgentPipe.WriteFrame(pipe, Json.Obj("Error", exception.Message)); } catch { }
             } finally {
                 GC.KeepAlive(watchdog);
                 watchdog.Dispose();

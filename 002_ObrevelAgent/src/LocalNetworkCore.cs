@@ -67,8 +67,7 @@ public sealed class LocalNetworkCore:IDisposable {
             }
             int[] compatibilityPorts=ProxyCompatibility.VacantPorts(mixedPort,apiPort);
             File.WriteAllText(configFile,ConfigBuilder.BuildWithCompatibility(runtimeServer,mode,basePath,mixedPort,apiPort,secret,compatibilityPorts),new UTF8Encoding(false));
-            int checked_=await Task.Run(()=>CheckConfig(CorePath,configFile));
-            if(checked_!=0) throw new Exception("线路校验未通过，请联系管理员检查服务配置。");
+            if(await Task.Run(()=>CheckConfig(CorePath,configFile))!=0) throw new Exception("线路校验未通过，请联系管理员检查服务配置。");
             token.ThrowIfCancellationRequested();
             var start=new ProcessStartInfo(CorePath,"run -c \""+configFile+"\"") {UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Path.GetDirectoryName(CorePath),RedirectStandardError=true,RedirectStandardOutput=true};
             NetworkLog.Write("connect.start."+mode);
@@ -93,20 +92,18 @@ public sealed class LocalNetworkCore:IDisposable {
             ActiveTransport=establish.UsedFallback?server.Fallback.Transport:server.Transport;
             NetworkChecks.FlushDns();
             await NetworkChecks.VerifyDevicePath(basePath,storage.Runtime,establish.ExitIp,token);
-            foreach(int extra in compatibilityPorts) {
-                int p=extra;
+            foreach(int port in compatibilityPorts) {
                 using(var h=new HttpClientHandler()) {
-                    h.UseProxy=true;h.Proxy=new WebProxy("http://127.0.0.1:"+p);
+                    h.UseProxy=true;h.Proxy=new WebProxy("http://127.0.0.1:"+port);
                     using(var http=new HttpClient(h) {Timeout=TimeSpan.FromSeconds(4)}) {
-                        var response=await http.GetAsync("https://www.cloudflare.com/cdn-cgi/trace",token);
-                        using(response) {
+                        using(var response=await http.GetAsync(NetworkChecks.TraceUrl,token)) {
                             response.EnsureSuccessStatusCode();
                             string body=await response.Content.ReadAsStringAsync();
                             if(NetworkChecks.ExitIp(body)!=establish.ExitIp) throw new IOException("兼容代理出口验证失败，请运行连接诊断。");
                         }
                     }
                 }
-                NetworkLog.Write("compatibility.ready."+p);
+                NetworkLog.Write("compatibility.ready."+port);
             }
             if(!Alive) throw new Exception("网络核心已退出。");
             ConnectedAt=DateTime.Now;Connected=true;
@@ -140,8 +137,7 @@ public sealed class LocalNetworkCore:IDisposable {
             http.DefaultRequestHeaders.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",secret);
             using(var response=await http.GetAsync("http://127.0.0.1:"+apiPort+path,token)) {
                 response.EnsureSuccessStatusCode();
-                var serializer=Json.Serializer;
-                return serializer.Deserialize<Dictionary<string,object>>(await response.Content.ReadAsStringAsync());
+                return Json.Serializer.Deserialize<Dictionary<string,object>>(await response.Content.ReadAsStringAsync());
             }
         }
     }
