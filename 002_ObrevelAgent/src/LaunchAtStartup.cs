@@ -30,9 +30,9 @@ namespace Obrevel {
             }
         }
 
-        // Remove a robot-startup task written by an older installer. Ordinary
+        // Remove the boot-time startup task written by an older installer. Ordinary
         // Obrevel.exe users cannot delete a SYSTEM-owned task directly, so
-        // invoke schtasks elevated to clean up because of its one-time UAC prompt.
+        // schtasks runs elevated to clean it up, at the cost of a one-time UAC prompt.
         private static void RemoveLegacyTask() {
             try {
                 if (LocalNetworkCore.IsAdmin) {
